@@ -21,7 +21,7 @@ public sealed class JanelaMatriculaPessoal : JanelaModal
         public MatriculaPessoal? Resultado { get; private set; }
 
         private readonly bool _novo;
-        private readonly TextBox _mat = Ui.Caixa("", "Número da matrícula", somenteDigitos: true);
+        private readonly TextBox _mat = Ui.Caixa("", "Número da matrícula", soNumero: true);
         private readonly StackPanel _props = new StackPanel();
         private readonly List<LinhaProp> _linhas = new List<LinhaProp>();
 
@@ -72,7 +72,7 @@ public sealed class JanelaMatriculaPessoal : JanelaModal
         private void AdicionarLinha(Proprietario p)
         {
             var nome = Ui.Caixa(p.Nome, "Nome completo");
-            var doc = Ui.Caixa(p.Cpf, "Somente números", somenteDigitos: true);
+            var doc = Ui.Caixa(p.Cpf, "Somente números", soNumero: true);
             var ato = Ui.Caixa(p.TipoAto, "Ex.: COMPRA E VENDA");
             var avr = Ui.Data(Data(p.DataAvr));
             var venda = Ui.Data(Data(p.DataVenda));

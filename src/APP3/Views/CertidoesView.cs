@@ -48,9 +48,9 @@ public sealed class CertidoesView : PaginaBase
         filtros.Children.Add(Ui.Campo("De", _ini));
         filtros.Children.Add(Ui.Campo("Até", _fim));
         var acoes = new WrapPanel { VerticalAlignment = VerticalAlignment.Bottom };
-        acoes.Children.Add(Ui.Com(Ui.Botao("Todo o período", null, role: "BtnSecundario", aoClicar: () => { _ini.SelectedDate = null; _fim.SelectedDate = null; }),
+        acoes.Children.Add(Ui.Com(Ui.Botao("Todo o período", null, classes: "BtnSecundario", acao: () => { _ini.SelectedDate = null; _fim.SelectedDate = null; }),
             b => b.Margin = new Thickness(0, 0, 8, 0)));
-        acoes.Children.Add(Ui.Botao("Emitir nova", "\uE710", role: "Btn", aoClicar: () => Ir("controle")));
+        acoes.Children.Add(Ui.Botao("Emitir nova", "\uE710", classes: "Btn", acao: () => Ir("controle")));
         AdaptiveGrid.SetSpan(acoes, 2);
         filtros.Children.Add(acoes);
 
@@ -133,13 +133,13 @@ public sealed class CertidoesView : PaginaBase
         cs.Add(Ui.Em(Ui.Chip(emitida ? (s.Info.TipoCertidao == "fisica" ? "Emitida · física" : "Emitida · eletrônica") : "Pendente",
             emitida ? "OkSuave" : "AvisoSuave", emitida ? "Ok" : "Aviso"), 3));
         cs.Add(Ui.Com(Ui.Em(Ui.Texto((emitida ? s.Info.QtdFolhasTotal + " folhas" : s.Info.Imagens.Count + " págs.") + "  ·  " + s.Selos.Count + (s.Selos.Count == 1 ? " selo" : " selos"),
-            role: "Mudo", body: false), 4),
+            role: "Mudo", wrap: false), 4),
             t =>
             {
                 t.VerticalAlignment = VerticalAlignment.Center;
                 t.Margin = new Thickness(0, 0, 8, 0);
             }));
-        cs.Add(Ui.Com(Ui.Em(Ui.Texto(string.IsNullOrWhiteSpace(s.Info.Escrevente) ? "—" : s.Info.Escrevente!, role: "Mudo", body: false), 5),
+        cs.Add(Ui.Com(Ui.Em(Ui.Texto(string.IsNullOrWhiteSpace(s.Info.Escrevente) ? "—" : s.Info.Escrevente!, role: "Mudo", wrap: false), 5),
             t =>
             {
                 t.VerticalAlignment = VerticalAlignment.Center;

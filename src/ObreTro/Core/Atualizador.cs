@@ -16,7 +16,8 @@ namespace ObreTro.Core;
 public static class Atualizador
 {
     /// <summary>Portal de publicações (índice de versões + instaladores).</summary>
-    public const string PortalUrl = "https://portal.example/download/docmark";
+    // DOCMARK_PORTAL_URL aponta o portal para outro endereço (ex.: o portal local de stubs/).
+    public static readonly string PortalUrl = Environment.GetEnvironmentVariable("DOCMARK_PORTAL_URL") ?? "https://portal.example/download/docmark";
 
     public static string Subpasta => SistemaAtual.Mac ? "/mac" : "/linux";
     private static string Arquitetura =>

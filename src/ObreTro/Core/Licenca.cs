@@ -44,7 +44,8 @@ namespace ObreTro.Core
 
         public const string Prefixo = "DMK";
 
-        public const string UrlBase = "https://ativacao.example/ativacao/public";
+        // DOCMARK_ATIVACAO_URL aponta o servidor de ativação para outro endereço (ex.: o substituto local em stubs/).
+        public static readonly string UrlBase = Environment.GetEnvironmentVariable("DOCMARK_ATIVACAO_URL") ?? "https://ativacao.example/ativacao/public";
 
         private const string ChavePublicaPem = "-----BEGIN PUBLIC KEY-----\nMFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEukxMWBDvjv2XMe4246M7My2Q6yfY\n68u5yst3SzaBQgdwEk3ohyf8ioqGm7+jVQtxCjoHKmiutk3DCtKa569PWA==\n-----END PUBLIC KEY-----";
 
