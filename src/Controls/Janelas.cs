@@ -11,7 +11,7 @@ namespace ObreTro.Controls;
 /// O resultado de <see cref="Mostrar"/> é o valor passado a Close(true/false); fechar pelo X é false.</summary>
 public class JanelaModal : Window
 {
-    private readonly ContentControl _corpo = new() { Margin = new Thickness(24, 0, 24, 22) };
+    private readonly Decorator _corpo = new() { Margin = new Thickness(24, 0, 24, 22) };   // sem recorte
     private readonly StackPanel _botoes = new() { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right };
     private readonly Border _rodape;
     private readonly TaskCompletionSource<bool> _fechada = new();
@@ -57,7 +57,7 @@ public class JanelaModal : Window
         Closed += (_, _) => _fechada.TrySetResult(_resultado);
     }
 
-    protected void Corpo(Control c) => _corpo.Content = c;
+    protected void Corpo(Control c) => _corpo.Child = c;
 
     protected Button AdicionarBotao(string texto, string classes, Action acao, bool padrao = false, bool cancelar = false)
     {
