@@ -126,8 +126,16 @@ public static class SistemaAtual
         : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "EvvoTro", "DocMark");
 }
 
-/// <summary>Trabalho de PDF e imagem fora da thread da interface.</summary>
+/// <summary>Trabalho de PDF e imagem fora da thread da interface, um de cada vez (o PDFium não é
+/// reentrante: a prévia e o lote não renderizam ao mesmo tempo).</summary>
 public static class Sta
 {
-    public static Task<T> Run<T>(Func<T> trabalho) => Task.Run(trabalho);
+    private static readonly SemaphoreSlim Fila = new(1, 1);
+
+    public static async Task<T> Run<T>(Func<T> trabalho)
+    {
+        await Fila.WaitAsync().ConfigureAwait(false);
+        try { return await Task.Run(trabalho).ConfigureAwait(false); }
+        finally { Fila.Release(); }
+    }
 }
