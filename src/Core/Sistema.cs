@@ -28,7 +28,7 @@ public static class Json
     {
         Directory.CreateDirectory(Path.GetDirectoryName(caminho)!);
         var tmp = caminho + ".tmp";
-        File.WriteAllText(tmp, JsonSerializer.Serialize(valor, Opt), Encoding.UTF8);
+        File.WriteAllText(tmp, JsonSerializer.Serialize(valor, Opt));
         File.Move(tmp, caminho, true);
     }
 }

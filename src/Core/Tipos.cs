@@ -3,7 +3,7 @@ namespace ObreTro.Core;
 /// <summary>Escrevente da serventia: o nome vai para o selo e para a certidão.</summary>
 public sealed class Escrevente
 {
-    public string Id { get; set; }
+    public string Id { get; set; } = Guid.NewGuid().ToString("N");
     public string Nome { get; set; } = "";
     public string Cargo { get; set; } = "";
     public override string ToString() => Nome;

@@ -217,7 +217,7 @@ public sealed class MainWindow : Window
         _raiz.Children.Add(Ui.Em(conteudo, 1));
         Content = _raiz;
 
-        Cfg.Alterada += AtualizarServentia;
+        Action aoAlterar = () => Dispatcher.UIThread.Post(AtualizarServentia); Cfg.Alterada += aoAlterar;
         PropertyChanged += (_, e) => { if (e.Property == TopLevel.ClientSizeProperty) Responsivo(); };
         Opened += async (_, _) =>
         {
@@ -239,7 +239,7 @@ public sealed class MainWindow : Window
         _timerLicenca.Tick += async (_, _) => await ConferirLicenca();
         _timerLicenca.Start();
 
-        Closed += (_, _) => { _timerAtualizacao.Stop(); _timerLicenca.Stop(); Cfg.Alterada -= AtualizarServentia; };
+        Closed += (_, _) => { _timerAtualizacao.Stop(); _timerLicenca.Stop(); Cfg.Alterada -= aoAlterar; };
     }
 
     private TextBlock Secao(string texto)

@@ -368,6 +368,7 @@ public class TrabalhosTests
 
         var json = Path.Combine(d.Pasta, "real.json");
         IndicadorReal.ExportarJson(json, IndicadorReal.Listar());
+        Assert.Equal((byte)'[', File.ReadAllBytes(json)[0]);   // no byte order mark
         var arr = JsonDocument.Parse(File.ReadAllText(json)).RootElement;
         Assert.Equal(2, arr.GetArrayLength());
         Assert.Equal("2111300", arr[1].GetProperty("CIDADE").GetString());
@@ -422,6 +423,19 @@ public class TrabalhosTests
         var salvo = Json.Ler<DocMarkConfig>(AppPaths.ConfigFile);
         Assert.Equal(("Cartório de Teste", 300, "/srv/onrips/logs"), (salvo.Serventia.Nome, salvo.Conversao.Dpi, salvo.Pastas.LogsOnrips));
         Tela.Esperar(() => Tela.Textos(w).Contains("CNS 654321"), "side card");
+
+        w.Navegar("config", "escreventes");
+        Tela.Clicar(Tela.Botao(pagina, "Adicionar escrevente"));
+        Tela.Achar<TextBox>(pagina).Last(t => t.Watermark as string == "Nome completo").Text = "Ana Lima";
+        Tela.Clicar(Tela.Botao(pagina, "Salvar configurações"));
+        var estacao = Tela.Achar<ComboBox>(pagina).Single(c => c.ItemsSource is IEnumerable<Escrevente>);
+        Tela.Esperar(() => estacao.Items.OfType<Escrevente>().Any(e => e.Nome == "Ana Lima"), "clerk saved");
+        var ana = estacao.Items.OfType<Escrevente>().Single(e => e.Nome == "Ana Lima");
+        estacao.SelectedItem = ana;
+        Tela.Clicar(Tela.Botao(pagina, "Salvar configurações"));
+        Tela.Esperar(() => Json.Ler<LocalSettings>(AppPaths.LocalFile).EscreventeId == ana.Id, "station clerk");
+        Assert.Equal("Ana Lima", Cfg.EscreventeAtual?.Nome);
+        Assert.Equal(ana.Id, Json.Ler<DocMarkConfig>(AppPaths.ConfigFile).Escreventes.Single().Id);
 
         cns.Text = "12345";
         Tela.Clicar(Tela.Botao(pagina, "Salvar configurações"));
@@ -509,7 +523,7 @@ public class TrabalhosTests
         finally { Parar(srv); }
     }
 
-    [Fact]
+    [AvaloniaFact]
     public void J17_Importa_uma_pasta_do_DocMark_2()
     {
         using var d = new Dados();
@@ -524,7 +538,11 @@ public class TrabalhosTests
         File.WriteAllText(Em("pdf-para-tiff", "conexao_selador.json"), "{\"url_base\":\"https://selador.tjma.example\",\"porta\":9443,\"usuario\":\"esc1\",\"senha\":\"s3nha\"}");
         using (var png = new SKBitmap(10, 10)) { png.Erase(SKColors.Black); Imagem.SalvarPng(png, Em("chancela", "config", "chancela.png")); }
 
-        var log = MigracaoDocMark2.Importar(dm2, null);
+        var w = Tela.Principal("config", "sobre");
+        var importacao = Task.Run(() => MigracaoDocMark2.Importar(dm2, null));   // off the UI thread, as the Sobre tab runs it
+        Tela.Esperar(() => importacao.IsCompleted, "import");
+        var log = importacao.Result;
+        Tela.Esperar(() => Tela.Textos(w).Contains("CNS 123456"), "side card");
         Assert.Equal(new[]
         {
             "CNS importado: 123456", "Imagem da chancela importada.", "Conexão do selador importada.", "1 TIFFs do histórico importados.",
