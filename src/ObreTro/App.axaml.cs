@@ -158,7 +158,7 @@ public class App : Application
     // a Fase 2 abortava direto e a Fase 1 caía numa pasta fixa que não existia na máquina.
     static void AjustarPastasPadrao()
     {
-        static bool Win(string s) => string.IsNullOrWhiteSpace(s) || (s.Length > 2 && s[1] == ':' && s[2] == '\\');
+        static bool Win(string s) => string.IsNullOrWhiteSpace(s) || (!OperatingSystem.IsWindows() && s.Length > 2 && s[1] == ':' && s[2] == '\\');
 
         var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         var p = Cfg.Atual.Pastas;
