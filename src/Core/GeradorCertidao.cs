@@ -5,7 +5,7 @@ namespace ObreTro.Core;
 /// <summary>Gera o PDF da certidão de inteiro teor (folhas + selos + página final).</summary>
 public static class GeradorCertidao
 {
-    const double MargemX = 25, LarguraTexto = 210 - 25 - 25, Topo = 30, LimiteTexto = 297 - 25;
+    const double MargemX = 25, LarguraTexto = 210 - MargemX - MargemX, Topo = 30, LimiteTexto = 297 - 25;
 
     public static string Gerar(SessaoCertidao s, List<string> imagens, bool fisica, Escrevente esc)
     {
@@ -44,8 +44,8 @@ public static class GeradorCertidao
             var caminho = s.CaminhoImagem(img);
             if (!File.Exists(caminho)) continue;
             var bytes = File.ReadAllBytes(caminho);
-            Codec.DimensoesJpeg(bytes, out var w, out var h, out var progressivo);
-            int indice = pdf.ImagemJpeg(bytes, w, h, progressivo);
+            Codec.DimensoesJpeg(bytes, out var w, out var h, out var cinza);
+            int indice = pdf.ImagemJpeg(bytes, w, h, cinza);
             var folha = new PdfPagina(210, 297);
             double razao = (double)h / w, razaoA4 = 297.0 / 210.0;
             if (Math.Abs(razao - razaoA4) / razaoA4 < 0.06) folha.Imagem(indice, 0, 0, 210, 297);
@@ -129,14 +129,12 @@ public static class GeradorCertidao
         }
 
         int totalPag = folhasMatricula + paginas.Count;
-        var docFinal = pdf;
-        int offset = folhasMatricula;
         for (int i = 0; i < paginas.Count; i++)
         {
-            paginas[i].Texto(180, 289, "Página " + (offset + i + 1) + " de " + totalPag, false, 9);
-            docFinal.AdicionarPagina(paginas[i]);
+            paginas[i].Texto(180, 289, "Página " + (folhasMatricula + i + 1) + " de " + totalPag, false, 9);
+            pdf.AdicionarPagina(paginas[i]);
         }
-        return docFinal;
+        return pdf;
     }
 
     static int QrImagem(PdfDoc pdf, string base64)
