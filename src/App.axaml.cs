@@ -154,20 +154,20 @@ public class App : Application
         return janela;
     }
 
-    // Matrículas e logs nunca nasciam escolhidos, e várias fases partem de nenhum caminho:
-    // a Fase 2 abortava direto e a Fase 1 caía numa pasta fixa que não existia na máquina.
+    // Matrículas e logs nunca nasciam escolhidos, e várias telas partem de nenhum caminho:
+    // umas abortavam direto e outras caíam numa pasta fixa que não existia na máquina.
     static void AjustarPastasPadrao()
     {
-        static bool Win(string s) => string.IsNullOrWhiteSpace(s) || (!OperatingSystem.IsWindows() && s.Length > 2 && s[1] == ':' && s[2] == '\\');
+        static bool PrecisaPadrao(string s) => string.IsNullOrWhiteSpace(s) || (!OperatingSystem.IsWindows() && s.Length > 2 && s[1] == ':' && s[2] == '\\');
 
         var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         var p = Cfg.Atual.Pastas;
-        if (Win(p.SyncMatriculas))
+        if (PrecisaPadrao(p.SyncMatriculas))
         {
             p.SyncMatriculas = Path.Combine(home, "MATRICULAS", "100000");
         }
-        if (Win(p.SyncIndicador)) p.SyncIndicador = Path.Combine(home, "INDICADOR");
-        if (Win(p.LogsOnrips)) p.LogsOnrips = Path.Combine(home, "ONRIPS", "logsServico");
+        if (PrecisaPadrao(p.SyncIndicador)) p.SyncIndicador = Path.Combine(home, "INDICADOR");
+        if (PrecisaPadrao(p.LogsOnrips)) p.LogsOnrips = Path.Combine(home, "ONRIPS", "logsServico");
     }
 
     // grava a exceção em erros.log na pasta base; nunca lança

@@ -76,8 +76,7 @@ public sealed class ControleView : PaginaBase
     public override async void AoEntrar(object? parametro)
     {
         _info.Text = "Carregando…";
-        var todos = await Task.Run(Historico.Listar);
-        _todos = todos;
+        _todos = await Task.Run(Historico.Listar);
         Filtrar();
     }
 
@@ -88,7 +87,7 @@ public sealed class ControleView : PaginaBase
         string legenda;
         if (digitos.Length > 0)
         {
-            // recerca por texto em qualsevol part: el número ha de contenir els dígits introduïts
+            // busca em qualquer parte: o número precisa conter os dígitos digitados
             q = q.Where(r => r.Mat8.Contains(digitos) || r.Numero.ToString().Contains(digitos));
             legenda = "Pesquisando a matrícula " + digitos;
         }
@@ -174,9 +173,9 @@ public sealed class ControleView : PaginaBase
 
     private async Task AnexarXml()
     {
-        var esc = await Arquivos.Abrir("Anexar XML do indicador pessoal", "XML do indicador", new[] { "*.xml", "*.XML" }, false);
-        if (esc.Count == 0) return;
-        var arq = esc[0];
+        var escolhidos = await Arquivos.Abrir("Anexar XML do indicador pessoal", "XML do indicador", new[] { "*.xml", "*.XML" }, false);
+        if (escolhidos.Count == 0) return;
+        var arq = escolhidos[0];
         Tentar(() =>
         {
             _ = IndicadorPessoal.LerXml(arq);                 // valida antes de guardar
