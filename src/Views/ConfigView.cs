@@ -14,9 +14,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using ObreTro.Controls;
 using ObreTro.Core;
-using Bit = Avalonia.Media.Imaging.BitmapInterpolationMode;
-using Sol = Avalonia.Media.SolidColorBrush;
-using Ui = ObreTro.Controls.Ui;
 
 namespace ObreTro.Views;
 
@@ -173,7 +170,7 @@ public sealed class ConfigView : PaginaBase
         {
             if (!File.Exists(caminho)) return null;
             using var fs = File.OpenRead(caminho);
-            return Bitmap.DecodeToWidth(fs, largura, Bit.HighQuality);
+            return Bitmap.DecodeToWidth(fs, largura, BitmapInterpolationMode.HighQuality);
         }
         catch
         {
@@ -279,7 +276,7 @@ public sealed class ConfigView : PaginaBase
             else { _lX.Text = T(Math.Round(mmX, 1)); _lY.Text = T(Math.Round(mmY, 1)); }
         };
 
-        RenderOptions.SetBitmapInterpolationMode(_previa, Bit.HighQuality);
+        RenderOptions.SetBitmapInterpolationMode(_previa, BitmapInterpolationMode.HighQuality);
         var colPrevia = new Border
         {
             Background = Brushes.White, BoxShadow = Ui.SombraPapel, Child = _previa,
@@ -484,12 +481,12 @@ public sealed class ConfigView : PaginaBase
         RadioButton Opcao(string modo, string titulo, string texto, string fundo, string lateral, string cartao, string linha)
         {
             var mini = new Grid { ColumnDefinitions = new ColumnDefinitions("34,*") };
-            mini.Children.Add(new Border { Background = Sol.Parse(lateral) });
+            mini.Children.Add(new Border { Background = SolidColorBrush.Parse(lateral) });
             var conteudo = new StackPanel { Margin = new Thickness(12, 12, 12, 0) };
-            conteudo.Children.Add(new Border { Height = 9, Width = 70, CornerRadius = new CornerRadius(4), HorizontalAlignment = HorizontalAlignment.Left, Background = Sol.Parse(linha) });
-            conteudo.Children.Add(new Border { Height = 44, CornerRadius = new CornerRadius(6), Margin = new Thickness(0, 10, 0, 0), Background = Sol.Parse(cartao) });
+            conteudo.Children.Add(new Border { Height = 9, Width = 70, CornerRadius = new CornerRadius(4), HorizontalAlignment = HorizontalAlignment.Left, Background = SolidColorBrush.Parse(linha) });
+            conteudo.Children.Add(new Border { Height = 44, CornerRadius = new CornerRadius(6), Margin = new Thickness(0, 10, 0, 0), Background = SolidColorBrush.Parse(cartao) });
             mini.Children.Add(Ui.Em(conteudo, 1));
-            var vitrine = new Border { Height = 96, CornerRadius = new CornerRadius(8), Margin = new Thickness(0, 0, 0, 12), ClipToBounds = true, Background = Sol.Parse(fundo), Child = mini };
+            var vitrine = new Border { Height = 96, CornerRadius = new CornerRadius(8), Margin = new Thickness(0, 0, 0, 12), ClipToBounds = true, Background = SolidColorBrush.Parse(fundo), Child = mini };
 
             var rb = new RadioButton { GroupName = "temaApp", IsChecked = Tema.Modo == modo, Tag = modo };
             rb.Classes.Add("OpcaoCartao");
