@@ -50,10 +50,10 @@ public static class MigracaoDocMark2
         catch { P("Não foi possível ler o cns.json."); }
 
         // chancela
-        var bmp1 = Path.Combine(pasta, "chancela", "config", "chancela.png");
-        var bmp2 = Path.Combine(pasta, "chancela", "config", "chancela-2.png");
-        if (File.Exists(bmp1)) { File.Copy(bmp1, AppPaths.Recurso("assinatura.png"), true); cfg.Chancela.Assinatura.Arquivo = "assinatura.png"; cfg.Chancela.Assinatura.Ativa = true; P("Imagem da chancela importada."); }
-        if (File.Exists(bmp2)) { File.Copy(bmp2, AppPaths.Recurso("chancela-lateral.png"), true); cfg.Chancela.Lateral.Arquivo = "chancela-lateral.png"; cfg.Chancela.Lateral.Ativa = true; P("Imagem lateral da chancela importada."); }
+        var assinatura = Path.Combine(pasta, "chancela", "config", "chancela.png");
+        var lateral = Path.Combine(pasta, "chancela", "config", "chancela-2.png");
+        if (File.Exists(assinatura)) { File.Copy(assinatura, AppPaths.Recurso("assinatura.png"), true); cfg.Chancela.Assinatura.Arquivo = "assinatura.png"; cfg.Chancela.Assinatura.Ativa = true; P("Imagem da chancela importada."); }
+        if (File.Exists(lateral)) { File.Copy(lateral, AppPaths.Recurso("chancela-lateral.png"), true); cfg.Chancela.Lateral.Arquivo = "chancela-lateral.png"; cfg.Chancela.Lateral.Ativa = true; P("Imagem lateral da chancela importada."); }
 
         // timbrado
         var timbrado = Path.Combine(pasta, "pdf-para-tiff", "images", "timbrado.png");

@@ -90,15 +90,15 @@ namespace ObreTro.Views
 
             _btnSolicitar = Botao("Solicitar selo", "\uE8EC", "Btn", async () => await SolicitarSelo());
 
-            var linha2 = new AdaptiveGrid { MinColumnWidth = 220, MaxColumns = 3 };
-            var c1 = Campo("Ato", _ato);
-            AdaptiveGrid.SetSpan(c1, 2);
-            linha2.Children.Add(c1);
-            linha2.Children.Add(Campo("Tabela de custas", _tabela));
-            linha2.Children.Add(Campo("Quantidade", _qtd));
-            linha2.Children.Add(Com(Pilha(8, Texto("Isenção", 13, "Mudo", bold: true), _isento),
+            var gradeSelo = new AdaptiveGrid { MinColumnWidth = 220, MaxColumns = 3 };
+            var campoAto = Campo("Ato", _ato);
+            AdaptiveGrid.SetSpan(campoAto, 2);
+            gradeSelo.Children.Add(campoAto);
+            gradeSelo.Children.Add(Campo("Tabela de custas", _tabela));
+            gradeSelo.Children.Add(Campo("Quantidade", _qtd));
+            gradeSelo.Children.Add(Com(Pilha(8, Texto("Isenção", 13, "Mudo", bold: true), _isento),
                 p => p.VerticalAlignment = VerticalAlignment.Bottom));
-            linha2.Children.Add(Com(_motivo, m => m.VerticalAlignment = VerticalAlignment.Bottom));
+            gradeSelo.Children.Add(Com(_motivo, m => m.VerticalAlignment = VerticalAlignment.Bottom));
 
             _formSelo = Pilha(14,
                 Texto("Informe as partes, o ato e a quantidade. Escrevente e matrícula são preenchidos automaticamente.",
@@ -106,7 +106,7 @@ namespace ObreTro.Views
                 Campo("Nome das partes", Pilha(8, _partes, Com(
                     Botao("Adicionar parte", "\uE710", "BtnSecundario", () => AdicionarParte("")),
                     b => b.HorizontalAlignment = HorizontalAlignment.Left))),
-                linha2,
+                gradeSelo,
                 Com(_btnSolicitar, b => b.HorizontalAlignment = HorizontalAlignment.Left));
 
             _raiz.Children.Add(Com(Cartao(Pilha(0,
@@ -121,11 +121,11 @@ namespace ObreTro.Views
             _fisica.Classes.Add("OpcaoCartao");
             _eletronica.Content = OpcaoTipo("\uE7F8", "Certidão eletrônica", "Assinatura digital — sem linha para assinar.");
             _fisica.Content = OpcaoTipo("\uE70F", "Certidão física", "Com linha para assinatura manuscrita.");
-            var linha3 = new AdaptiveGrid { MinColumnWidth = 240, MaxColumns = 3 };
-            linha3.Children.Add(_eletronica);
-            linha3.Children.Add(_fisica);
-            linha3.Children.Add(Campo("Escrevente responsável", _escrevente));
-            _raiz.Children.Add(Com(Cartao(Pilha(0, Cabecalho("\uE8A5", "Tipo de certidão"), linha3), 22),
+            var gradeTipo = new AdaptiveGrid { MinColumnWidth = 240, MaxColumns = 3 };
+            gradeTipo.Children.Add(_eletronica);
+            gradeTipo.Children.Add(_fisica);
+            gradeTipo.Children.Add(Campo("Escrevente responsável", _escrevente));
+            _raiz.Children.Add(Com(Cartao(Pilha(0, Cabecalho("\uE8A5", "Tipo de certidão"), gradeTipo), 22),
                 c => c.Margin = new Thickness(0, 20, 0, 0)));
 
             // Páginas
@@ -280,7 +280,6 @@ namespace ObreTro.Views
                 if (!ReferenceEquals(sessao, _sessao)) return;
                 p.Miniatura = mini;
                 MontarPaginas();
-                mini = null;
             }
         }
 

@@ -41,9 +41,9 @@ public sealed class CertidoesView : PaginaBase
         _lista = Ui.Lista<SessaoCertidao>(Linha);
 
         var filtros = new AdaptiveGrid { MinColumnWidth = 180, MaxColumns = 4 };
-        var q = Ui.Campo("Buscar", _busca);
-        AdaptiveGrid.SetSpan(q, 2);
-        filtros.Children.Add(q);
+        var busca = Ui.Campo("Buscar", _busca);
+        AdaptiveGrid.SetSpan(busca, 2);
+        filtros.Children.Add(busca);
         filtros.Children.Add(Ui.Campo("Situação", _situacao));
         filtros.Children.Add(Ui.Campo("De", _ini));
         filtros.Children.Add(Ui.Campo("Até", _fim));
@@ -75,8 +75,7 @@ public sealed class CertidoesView : PaginaBase
     public override async void AoEntrar(object? parametro)
     {
         _info.Text = "Carregando…";
-        var todas = await Task.Run(() => SessaoCertidao.ListarTodas());
-        _todas = todas;
+        _todas = await Task.Run(() => SessaoCertidao.ListarTodas());
         Filtrar();
     }
 
@@ -122,8 +121,8 @@ public sealed class CertidoesView : PaginaBase
     {
         var emitida = Emitida(s);
         var temPdf = emitida && File.Exists(s.PdfFinal);
-        var fila = Ui.Linha(Cols);
-        var cs = fila.Children;
+        var linha = Ui.Linha(Cols);
+        var cs = linha.Children;
         var matricula = new TextBlock { Text = s.Info.Matricula, FontFamily = Ui.Mono, FontWeight = FontWeight.SemiBold, Foreground = Ui.B("Acento"), VerticalAlignment = VerticalAlignment.Center };
         cs.Add(matricula);
         var codigo = new TextBlock { Text = s.Info.Codigo, FontFamily = Ui.Mono, Foreground = Ui.B("Tx"), VerticalAlignment = VerticalAlignment.Center };
@@ -153,11 +152,11 @@ public sealed class CertidoesView : PaginaBase
         acoes.Children.Add(Ui.Com(Ui.BotaoIcone("\uE74E", "Salvar PDF como…", async () =>
         {
             if (!File.Exists(s.PdfFinal)) return;
-            var info = await Arquivos.Salvar("Salvar certidão", Path.GetFileName(s.PdfFinal), "PDF", "pdf");
-            if (info != null) Tentar(() => { File.Copy(s.PdfFinal, info, true); Aviso("PDF salvo.", "Ok"); });
+            var destino = await Arquivos.Salvar("Salvar certidão", Path.GetFileName(s.PdfFinal), "PDF", "pdf");
+            if (destino != null) Tentar(() => { File.Copy(s.PdfFinal, destino, true); Aviso("PDF salvo.", "Ok"); });
         }), b => b.IsEnabled = temPdf));
         acoes.Children.Add(Ui.BotaoIcone("\uE838", "Mostrar na pasta", () => Shell.MostrarNaPasta(File.Exists(s.PdfFinal) ? s.PdfFinal : s.Pasta)));
         cs.Add(Ui.Em(acoes, 6));
-        return fila;
+        return linha;
     }
 }

@@ -64,8 +64,7 @@ public sealed class IndicadorPessoalView : PaginaBase
 
     public override async void AoEntrar(object? parametro)
     {
-        var lista = await Task.Run(() => IndicadorPessoal.Listar());
-        _todos = lista;
+        _todos = await Task.Run(() => IndicadorPessoal.Listar());
         Filtrar();
     }
 
@@ -73,13 +72,13 @@ public sealed class IndicadorPessoalView : PaginaBase
     {
         string q = (_busca.Text ?? "").Trim().ToUpperInvariant();
         string qd = Formatos.Digitos(q);
-        var filtr = _todos.Where(m => q.Length == 0
+        var filtradas = _todos.Where(m => q.Length == 0
             || m.Nomes.ToUpperInvariant().Contains(q)
             || (qd.Length > 0 && (m.Matricula.Contains(qd)
                 || m.Entries.Any(e => (e.Cpf ?? "").Contains(qd))))).ToList();
-        _lista.ItemsSource = filtr;
-        _info.Text = Formatos.Milhar(filtr.Count) + " de " + Formatos.Milhar(_todos.Count) + " matrículas";
-        _vazio.Content = filtr.Count == 0
+        _lista.ItemsSource = filtradas;
+        _info.Text = Formatos.Milhar(filtradas.Count) + " de " + Formatos.Milhar(_todos.Count) + " matrículas";
+        _vazio.Content = filtradas.Count == 0
             ? Vazio("\uE716", _todos.Count == 0 ? "Nenhuma matrícula cadastrada" : "Nada encontrado",
                 _todos.Count == 0 ? "Clique em “Nova matrícula” para cadastrar os proprietários." : "Tente outro termo de busca.")
             : null;
@@ -138,8 +137,8 @@ public sealed class IndicadorPessoalView : PaginaBase
         if (sel.Count == 0) return;
         try
         {
-            int o = IndicadorPessoal.ImportarXml(sel[0], out int reg);
-            await Dialogo.Sucesso("Importação concluída", o + " proprietário(s) adicionados em " + reg + " matrícula(s). Registros repetidos foram ignorados.");
+            int proprietarios = IndicadorPessoal.ImportarXml(sel[0], out int matriculas);
+            await Dialogo.Sucesso("Importação concluída", proprietarios + " proprietário(s) adicionados em " + matriculas + " matrícula(s). Registros repetidos foram ignorados.");
             AoEntrar(null);
         }
         catch (Exception ex) { await Dialogo.Erro("Falha na importação", ex.Message); }

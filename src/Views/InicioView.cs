@@ -54,11 +54,11 @@ public sealed class InicioView : PaginaBase
         Border eConv = Estatistica("\uE81C", "…", "Matrículas no histórico", "Acento");
         Border eFalt = Estatistica("\uE7BA", "…", "Faltantes na sequência", "Perigo");
         Border eHoje = Estatistica("\uE8EC", "…", "Lotes hoje", "Ok");
-        Border eCert = Estatistica("\uE8A5", "…", "Maior matrícula", "Aviso");
+        Border eMaior = Estatistica("\uE8A5", "…", "Maior matrícula", "Aviso");
         grade.Children.Add(eConv);
         grade.Children.Add(eFalt);
         grade.Children.Add(eHoje);
-        grade.Children.Add(eCert);
+        grade.Children.Add(eMaior);
         _raiz.Children.Add(grade);
 
         _raiz.Children.Add(Ui.Titulo("O que você quer fazer?", 17).Com(t => t.Margin = new Thickness(0, 30, 0, 14)));
@@ -89,7 +89,7 @@ public sealed class InicioView : PaginaBase
             Valor(eConv, Core.Formatos.Milhar(est.Item1));
             Valor(eFalt, Core.Formatos.Milhar(est.Item2));
             Valor(eHoje, est.hoje.ToString());
-            Valor(eCert, est.maior == 0 ? "—" : Core.Formatos.Milhar(est.maior));
+            Valor(eMaior, est.maior == 0 ? "—" : Core.Formatos.Milhar(est.maior));
         }
         catch { }
     }

@@ -166,17 +166,17 @@ public sealed class LoteView : PaginaBase
 
         var info = new StackPanel { Margin = new(12, 0), VerticalAlignment = VerticalAlignment.Center };
         info.Children.Add(new TextBlock { Text = it.Nome, FontWeight = FontWeight.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis, Foreground = Ui.B("Tx") });
-        var dA = new TextBlock { FontSize = 12, Foreground = Ui.B("Mudo"), TextTrimming = TextTrimming.CharacterEllipsis, Margin = new(0, 2, 0, 0) };
-        dA[!TextBlock.TextProperty] = new Avalonia.Data.Binding("Detalhe");
-        info.Children.Add(dA);
+        var detalhe = new TextBlock { FontSize = 12, Foreground = Ui.B("Mudo"), TextTrimming = TextTrimming.CharacterEllipsis, Margin = new(0, 2, 0, 0) };
+        detalhe[!TextBlock.TextProperty] = new Avalonia.Data.Binding("Detalhe");
+        info.Children.Add(detalhe);
         linha.Children.Add(info.Em(1));
 
         var chip = new Border { CornerRadius = new(11), Padding = new(10, 3), VerticalAlignment = VerticalAlignment.Center };
         chip[!Border.BackgroundProperty] = new Avalonia.Data.Binding("StatusFundo");
-        var cT = new TextBlock { FontSize = 12, FontWeight = FontWeight.SemiBold };
-        cT[!TextBlock.TextProperty] = new Avalonia.Data.Binding("Status");
-        cT[!TextBlock.ForegroundProperty] = new Avalonia.Data.Binding("StatusCor");
-        chip.Child = cT;
+        var status = new TextBlock { FontSize = 12, FontWeight = FontWeight.SemiBold };
+        status[!TextBlock.TextProperty] = new Avalonia.Data.Binding("Status");
+        status[!TextBlock.ForegroundProperty] = new Avalonia.Data.Binding("StatusCor");
+        chip.Child = status;
         linha.Children.Add(chip.Em(2));
         linha.Children.Add(Ui.BotaoIcone("\uE711", "Remover da lista", () => it.Remover?.Invoke())
             .Com(b => b.Margin = new(8, 0, 0, 0)).Em(3));
