@@ -121,7 +121,7 @@ public static class Selador
                 ["escrevente"] = p.Escrevente,
                 ["versaoTabelaDeCustas"] = tabela,
                 ["quantidade"] = p.Quantidade,
-                ["nomePartes"] = new JsonArray(partes.Select(x => (JsonNode)JsonValue.Create(x)).ToArray()),
+                ["nomePartes"] = new JsonArray(partes.Select(x => JsonValue.Create(x)).ToArray()),
                 ["isento"] = p.Isento
             };
             if (!string.IsNullOrEmpty(p.Matricula)) corpo["matricula"] = p.Matricula;

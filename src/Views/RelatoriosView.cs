@@ -93,7 +93,7 @@ namespace ObreTro.Views
             if (_lista.Count == 0) { Aviso("Não há matrículas faltantes para exportar.", "Acento"); return; }
             var caminho = await Arquivos.Salvar("Exportar faltantes", "matriculas_faltantes_" + DateTime.Now.ToString("yyyyMMdd") + ".xlsx", "Planilha do Excel", "xlsx");
             if (caminho == null) return;
-            Tentar(() => { Xlsx.Salvar(caminho, "Faltantes", new[] { "Matrícula Nº" }, _lista.Select(n => (IList<string>)new[] { Formatos.Mat8(n) })); Aviso("Planilha exportada."); Shell.MostrarNaPasta(caminho); });
+            Tentar(() => { Xlsx.Salvar(caminho, "Faltantes", new[] { "Matrícula Nº" }, _lista.Select(n => new[] { Formatos.Mat8(n) })); Aviso("Planilha exportada."); Shell.MostrarNaPasta(caminho); });
         }
     }
 }
