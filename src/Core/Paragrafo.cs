@@ -1,4 +1,3 @@
-using ObreTro.Core;
 
 namespace ObreTro.Core;
 

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Avalonia.Controls;
 using ObreTro.Controls;
 using ObreTro.Core;
-using ObreTro.Views;
 using static ObreTro.Controls.Ui;
 
 namespace ObreTro.Views;
