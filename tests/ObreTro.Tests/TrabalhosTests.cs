@@ -20,7 +20,7 @@ using static ObreTro.Tests.Ambiente;
 
 namespace ObreTro.Tests;
 
-/// <summary>One test per job of JOBS.md, through the program's own code as it joins it.</summary>
+/// <summary>One test per job of the program, through its own code as it joins it.</summary>
 [Collection("DocMark")]
 public class TrabalhosTests
 {
@@ -34,7 +34,7 @@ public class TrabalhosTests
     static readonly Escrevente Maria = new() { Id = "e1", Nome = "Maria Souza", Cargo = "Escrevente Autorizada" };
 
     [AvaloniaFact]
-    public void J01_Ativacao_mostra_erro_de_digitacao_e_a_recusa_do_servidor()
+    public void Ativacao_mostra_erro_de_digitacao_e_a_recusa_do_servidor()
     {
         using var d = new Dados();
         var j = new JanelaAtivacao(new ResultadoLicenca { Situacao = SituacaoLicenca.SemLicenca, Mensagem = Licenca.Mensagem(SituacaoLicenca.SemLicenca) });
@@ -59,7 +59,7 @@ public class TrabalhosTests
     }
 
     [AvaloniaFact]
-    public void J02_Menu_lateral_abre_cada_pagina_e_Inicio_mostra_o_historico()
+    public void Menu_lateral_abre_cada_pagina_e_Inicio_mostra_o_historico()
     {
         using var d = new Dados();
         Tiffs(1, 2, 5, 7);
@@ -95,7 +95,7 @@ public class TrabalhosTests
     }
 
     [Fact]
-    public void J03_Carimbo_grava_CNM_TIFF_G4_PDF_e_lote()
+    public void Carimbo_grava_CNM_TIFF_G4_PDF_e_lote()
     {
         using var d = new Dados();
         Cfg.Atual.Serventia.Cns = "123456";
@@ -134,7 +134,7 @@ public class TrabalhosTests
     }
 
     [Fact]
-    public void J04_Chancela_pede_a_assinatura_e_a_aplica_nas_paginas_escolhidas()
+    public void Chancela_pede_a_assinatura_e_a_aplica_nas_paginas_escolhidas()
     {
         using var d = new Dados();
         var pdf = Pdf(d.Entrada, "00000077.pdf", 2);
@@ -157,7 +157,7 @@ public class TrabalhosTests
     }
 
     [Fact]
-    public void J05_Conversao_usa_o_dpi_e_guarda_PDF_de_1_bit()
+    public void Conversao_usa_o_dpi_e_guarda_PDF_de_1_bit()
     {
         using var d = new Dados();
         Cfg.Atual.Conversao.Dpi = 150;
@@ -176,7 +176,7 @@ public class TrabalhosTests
     }
 
     [AvaloniaFact]
-    public void J06_Controle_lista_filtra_exclui_sincroniza_e_mostra_o_XML()
+    public void Controle_lista_filtra_exclui_sincroniza_e_mostra_o_XML()
     {
         using var d = new Dados();
         foreach (var n in new long[] { 10, 11, 20 }) { Tiffs(n); Pdf(AppPaths.PdfStore, Formatos.Mat8(n) + ".pdf"); }
@@ -214,7 +214,7 @@ public class TrabalhosTests
     }
 
     [Fact]
-    public async Task J07_Certidao_extrai_paginas_pede_selo_e_gera_o_PDF()
+    public async Task Certidao_extrai_paginas_pede_selo_e_gera_o_PDF()
     {
         using var d = new Dados();
         Assert.True(Lote.ProcessarArquivo(ModoLote.Conversao, Pdf(d.Entrada, "00000042.pdf", 3)).Ok);
@@ -249,7 +249,7 @@ public class TrabalhosTests
     }
 
     [AvaloniaFact]
-    public void J08_Certidoes_emitidas_lista_conta_e_filtra()
+    public void Certidoes_emitidas_lista_conta_e_filtra()
     {
         using var d = new Dados();
         Assert.True(Lote.ProcessarArquivo(ModoLote.Conversao, Pdf(d.Entrada, "00000008.pdf", 2)).Ok);
@@ -274,7 +274,7 @@ public class TrabalhosTests
     }
 
     [AvaloniaFact]
-    public void J09_Relatorios_mostra_faltantes_e_exporta_xlsx()
+    public void Relatorios_mostra_faltantes_e_exporta_xlsx()
     {
         using var d = new Dados();
         Tiffs(1, 2, 5);
@@ -298,7 +298,7 @@ public class TrabalhosTests
     }
 
     [AvaloniaFact]
-    public void J10_Indicador_pessoal_cadastra_valida_documento_gera_envia_e_importa_XML()
+    public void Indicador_pessoal_cadastra_valida_documento_gera_envia_e_importa_XML()
     {
         using var d = new Dados();
         IndicadorPessoal.Salvar(new MatriculaPessoal
@@ -349,7 +349,7 @@ public class TrabalhosTests
     }
 
     [Fact]
-    public void J11_Indicador_real_grava_mostra_codigos_como_texto_e_exporta()
+    public void Indicador_real_grava_mostra_codigos_como_texto_e_exporta()
     {
         using var d = new Dados();
         var r = new RegistroReal { REGISTRO_TIPO = "1", NUMERO_REGISTRO = "1.234", TIPO_IMOVEL = "2", LOCALIZACAO = "0", CIDADE = "2111300", NOME_LOGRADOURO = "Rua A", NUMERO_LOGRADOURO = "10" };
@@ -379,7 +379,7 @@ public class TrabalhosTests
     }
 
     [Fact]
-    public void J12_Logs_importa_da_pasta_do_ONRIPS_e_lista_os_documentos_recusados()
+    public void Logs_importa_da_pasta_do_ONRIPS_e_lista_os_documentos_recusados()
     {
         using var d = new Dados();
         var origem = Path.Combine(d.Pasta, "ONRIPS", "logsServico");
@@ -406,7 +406,7 @@ public class TrabalhosTests
     }
 
     [AvaloniaFact]
-    public void J13_Configuracoes_carrega_e_salva_e_recusa_CNS_de_5_digitos()
+    public void Configuracoes_carrega_e_salva_e_recusa_CNS_de_5_digitos()
     {
         using var d = new Dados();
         Cfg.Atual.Conversao.Dpi = 300;
@@ -445,7 +445,7 @@ public class TrabalhosTests
     }
 
     [AvaloniaFact]
-    public void J14_Aparencia_escura_aplica_na_hora_e_fica_neste_computador()
+    public void Aparencia_escura_aplica_na_hora_e_fica_neste_computador()
     {
         using var d = new Dados();
         var w = Tela.Principal();
@@ -465,7 +465,7 @@ public class TrabalhosTests
     }
 
     [AvaloniaFact]
-    public async Task J15_Aba_Licenca_mostra_a_ausencia_e_volta_para_a_ativacao()
+    public async Task Aba_Licenca_mostra_a_ausencia_e_volta_para_a_ativacao()
     {
         using var d = new Dados();
         Assert.Equal(SituacaoLicenca.SemLicenca, (await Licenca.RevalidarAsync()).Situacao);
@@ -482,7 +482,7 @@ public class TrabalhosTests
     }
 
     [AvaloniaFact]
-    public async Task J16_Atualizacao_ve_versao_nova_baixa_e_confere_o_SHA256()
+    public async Task Atualizacao_ve_versao_nova_baixa_e_confere_o_SHA256()
     {
         using var d = new Dados();
         var portal = Path.Combine(Raiz, "portal");
@@ -524,7 +524,7 @@ public class TrabalhosTests
     }
 
     [AvaloniaFact]
-    public void J17_Importa_uma_pasta_do_DocMark_2()
+    public void Importa_uma_pasta_do_DocMark_2()
     {
         using var d = new Dados();
         var dm2 = Path.Combine(d.Pasta, "docmark2");
