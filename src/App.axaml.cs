@@ -60,8 +60,8 @@ public class App : Application
             desktop.ShutdownMode = ShutdownMode.OnMainWindowClose;
 
             // instância única. se já existe uma aberta nesta sessão, mostra só o aviso.
-            // o Nascer abria a JanelaAtivacao por cima da principal, os dois no mesmo botão
-            // da barra, e as duas liam e gravavam o mesmo config.json.
+            // o Iniciar abria a JanelaAtivacao por cima da principal, os dois no mesmo botão
+            // da barra, e as duas liam e gravavam o mesmo docmark.json.
             bool primeira;
             try { _instancia = new Mutex(true, "ObreTro_InstanciaUnica_" + Environment.UserName, out primeira); }
             catch { primeira = true; }   // se o Mutex falhar, deixa o app abrir

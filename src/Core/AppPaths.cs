@@ -6,7 +6,7 @@ namespace ObreTro.Core
     /// <summary>Caminhos centralizados. Raiz fixa por padrão; a pasta de trabalho é ajustável.</summary>
     public static class AppPaths
     {
-        /// <summary>Definida no arranque, antes do local.json existir (ver Program.Entrada).</summary>
+        /// <summary>Definida no arranque, antes do local.json existir (ver App.OnFrameworkInitializationCompleted).</summary>
         public static string BaseDefinida { get; set; }
 
         /// <summary>Onde o local.json e, por padrão, a pasta de dados ficam.</summary>

@@ -71,12 +71,12 @@ public sealed class IndicadorRealView : PaginaBase
     {
         string q = (_busca.Text ?? "").Trim().ToUpperInvariant();
         string qd = Formatos.Digitos(q);
-        var filtr = _todos.Where(r => q.Length == 0
+        var filtrados = _todos.Where(r => q.Length == 0
             || r.Endereco.ToUpperInvariant().Contains(q)
             || (qd.Length > 0 && r.NUMERO_REGISTRO.Contains(qd))).ToList();
-        _lista.ItemsSource = filtr;
-        _info.Text = Formatos.Milhar(filtr.Count) + " de " + Formatos.Milhar(_todos.Count) + " registros";
-        _vazio.Content = filtr.Count == 0
+        _lista.ItemsSource = filtrados;
+        _info.Text = Formatos.Milhar(filtrados.Count) + " de " + Formatos.Milhar(_todos.Count) + " registros";
+        _vazio.Content = filtrados.Count == 0
             ? Vazio("\uE825", _todos.Count == 0 ? "Nenhum imóvel cadastrado" : "Nada encontrado",
                 _todos.Count == 0 ? "Clique em “Novo registro” para cadastrar um imóvel." : "Tente outro termo de busca.")
             : null;
