@@ -19,7 +19,7 @@ public static class Imagem
         return bmp;
     }
 
-    /// <summary>Carrega qualquer imagem (JPG/PNG/BMP/TIFF) como BGRA 32 bits.</summary>
+    /// <summary>Carrega uma imagem (JPG/PNG/BMP) como BGRA 32 bits.</summary>
     public static SKBitmap? Carregar(string caminho)
     {
         if (string.IsNullOrEmpty(caminho) || !File.Exists(caminho)) return null;
@@ -170,11 +170,11 @@ public static class Imagem
         {
             for (int y = 0; y < h; y++)
             {
-                int o = y * w, boR = y * stride;
+                int o = y * w, linhaBits = y * stride;
                 for (int x = 0; x < w; x++)
                 {
                     // claro → branco (bit 1)
-                    if (g[o + x] >= limiar) bits[boR + (x >> 3)] |= (byte)(0x80 >> (x & 7));
+                    if (g[o + x] >= limiar) bits[linhaBits + (x >> 3)] |= (byte)(0x80 >> (x & 7));
                 }
             }
             return new PaginaPB { Largura = w, Altura = h, Stride = stride, Bits = bits, Dpi = dpi };
@@ -186,12 +186,12 @@ public static class Imagem
         for (int y = 0; y < h; y++)
         {
             Array.Clear(nxt, 0, nxt.Length);
-            int o = y * w, boR = y * stride;
+            int o = y * w, linhaBits = y * stride;
             for (int x = 0; x < w; x++)
             {
                 int v = g[o + x] + cur[x + 1] / 16;          // erro acumulado (em 16 avos)
                 int novo = v >= limiar ? 255 : 0;
-                if (novo == 255) bits[boR + (x >> 3)] |= (byte)(0x80 >> (x & 7));
+                if (novo == 255) bits[linhaBits + (x >> 3)] |= (byte)(0x80 >> (x & 7));
                 int e = v - novo;
                 cur[x + 2] += e * 7;
                 nxt[x] += e * 3;
@@ -203,17 +203,17 @@ public static class Imagem
         return new PaginaPB { Largura = w, Altura = h, Stride = stride, Bits = bits, Dpi = dpi };
     }
 
-    /// <summary>PB 1 bit → bitmap RGB (para composição do marcador e para a prévia).</summary>
+    /// <summary>PB 1 bit → bitmap BGRA (para a prévia).</summary>
     public static SKBitmap DePretoBranco(PaginaPB p)
     {
         var bmp = new SKBitmap(new SKImageInfo(p.Largura, p.Altura, SKColorType.Bgra8888, SKAlphaType.Opaque));
         var px = new byte[bmp.RowBytes * p.Altura];
         for (int y = 0; y < p.Altura; y++)
         {
-            int boR = y * p.Stride, o = y * bmp.RowBytes;
+            int linhaBits = y * p.Stride, o = y * bmp.RowBytes;
             for (int x = 0; x < p.Largura; x++)
             {
-                byte c = (p.Bits[boR + (x >> 3)] >> (7 - (x & 7)) & 1) == 1 ? (byte)255 : (byte)0;
+                byte c = (p.Bits[linhaBits + (x >> 3)] >> (7 - (x & 7)) & 1) == 1 ? (byte)255 : (byte)0;
                 int i = o + x * 4;
                 px[i] = c; px[i + 1] = c; px[i + 2] = c; px[i + 3] = 255;
             }
@@ -226,10 +226,10 @@ public static class Imagem
     public static bool QuaseBranca(SKBitmap src)
     {
         var g = Cinza(src);
-        long nao = 0;
+        long escuros = 0;
         for (int i = 0; i < g.Length; i += 7)
-            if (g[i] < 200) nao++;
-        return nao < Math.Max(20, g.Length / 7 / 2000);
+            if (g[i] < 200) escuros++;
+        return escuros < Math.Max(20, g.Length / 7 / 2000);
     }
 
     /// <summary>JPEG (qualidade limitada a 30–100; sobre fundo branco — a página pode ter

@@ -71,8 +71,8 @@ public static class TiffG4
         return d;
     }
 
-    private static readonly Dictionary<int, (int Length, int Code)> TabB = Tabela(Brancos);
-    private static readonly Dictionary<int, (int Length, int Code)> TabP = Tabela(Pretos);
+    private static readonly Dictionary<int, (int Length, int Code)> TabBrancos = Tabela(Brancos);
+    private static readonly Dictionary<int, (int Length, int Code)> TabPretos = Tabela(Pretos);
 
     /// <summary>Escritor de bits MSB-first.</summary>
     private sealed class Escritor
@@ -103,20 +103,20 @@ public static class TiffG4
         var t = tab[run]; e.Por(t.Code, t.Length);
     }
 
-    private static int Dif(byte[] linha, int pos, int w, int cor)
+    private static int ProximaMudanca(byte[] linha, int pos, int w, int cor)
     {
         while (pos < w && linha[pos] == cor) pos++;
         return pos;
     }
 
-    private static int Dif2(byte[] linha, int pos, int w, int cor) => pos < w ? Dif(linha, pos, w, cor) : w;
+    private static int ProximaMudancaOuFim(byte[] linha, int pos, int w, int cor) => pos < w ? ProximaMudanca(linha, pos, w, cor) : w;
 
     /// <summary>Codifica uma página em Group 4.</summary>
     private static byte[] Codificar(PaginaPB p)
     {
         int w = p.Largura;
         var esc = new Escritor();
-        var refe = new byte[w];
+        var referencia = new byte[w];
         var atual = new byte[w];
         for (int y = 0; y < p.Altura; y++)
         {
@@ -125,11 +125,11 @@ public static class TiffG4
                 atual[x] = (byte)(((p.Bits[off + (x >> 3)] >> 7 - (x & 7)) & 1) == 1 ? 0 : 1);
 
             int a0 = 0;
-            int a1 = atual[0] != 0 ? 0 : Dif(atual, 0, w, 0);
-            int b1 = refe[0] != 0 ? 0 : Dif(refe, 0, w, 0);
+            int a1 = atual[0] != 0 ? 0 : ProximaMudanca(atual, 0, w, 0);
+            int b1 = referencia[0] != 0 ? 0 : ProximaMudanca(referencia, 0, w, 0);
             while (true)
             {
-                int b2 = Dif2(refe, b1, w, b1 < w ? refe[b1] : 0);
+                int b2 = ProximaMudancaOuFim(referencia, b1, w, b1 < w ? referencia[b1] : 0);
                 if (b2 < a1)
                 {
                     esc.Por(1, 4);
@@ -143,19 +143,19 @@ public static class TiffG4
                 }
                 else
                 {
-                    int a2 = Dif2(atual, a1, w, a1 < w ? atual[a1] : 0);
+                    int a2 = ProximaMudancaOuFim(atual, a1, w, a1 < w ? atual[a1] : 0);
                     esc.Por(1, 3);
-                    if (a0 + a1 == 0 || atual[a0] == 0) { Corrida(esc, a1 - a0, TabB); Corrida(esc, a2 - a1, TabP); }
-                    else { Corrida(esc, a1 - a0, TabP); Corrida(esc, a2 - a1, TabB); }
+                    if (a0 + a1 == 0 || atual[a0] == 0) { Corrida(esc, a1 - a0, TabBrancos); Corrida(esc, a2 - a1, TabPretos); }
+                    else { Corrida(esc, a1 - a0, TabPretos); Corrida(esc, a2 - a1, TabBrancos); }
                     a0 = a2;
                 }
                 if (a0 >= w) break;
                 int cor = atual[a0];
-                a1 = Dif(atual, a0, w, cor);
-                b1 = Dif(refe, a0, w, 1 - cor);
-                b1 = Dif(refe, b1, w, cor);
+                a1 = ProximaMudanca(atual, a0, w, cor);
+                b1 = ProximaMudanca(referencia, a0, w, 1 - cor);
+                b1 = ProximaMudanca(referencia, b1, w, cor);
             }
-            (atual, refe) = (refe, atual);
+            (atual, referencia) = (referencia, atual);
         }
         esc.Por(1, 12);
         esc.Por(1, 12);

@@ -1,4 +1,3 @@
-
 namespace ObreTro.Core;
 
 /// <summary>
@@ -10,7 +9,7 @@ public static class Paragrafo
     /// <summary>Uma palavra (com os trechos de formatação que a compõem) e seu avanço.</summary>
     private sealed class Palavra
     {
-        public List<Trecho> Segs = new();
+        public List<Trecho> Trechos = new();
         public double Largura;
     }
 
@@ -43,12 +42,12 @@ public static class Paragrafo
                 if (i > 0 && atual != null) { palavras.Add(atual); atual = null; }
                 if (pedacos[i].Length == 0) continue;
                 atual ??= new Palavra();
-                atual.Segs.Add(new Trecho(pedacos[i], seg.Negrito, seg.Sublinhado));
+                atual.Trechos.Add(new Trecho(pedacos[i], seg.Negrito, seg.Sublinhado));
             }
         }
         if (atual != null) palavras.Add(atual);
         foreach (var pl in palavras)
-            foreach (var s in pl.Segs)
+            foreach (var s in pl.Trechos)
                 pl.Largura += Helvetica.LarguraMm(s.Texto, s.Negrito, tamanho);
         var espaco = Helvetica.LarguraMm(" ", false, tamanho);
 
@@ -59,10 +58,10 @@ public static class Paragrafo
         foreach (var p in palavras)
         {
             double larg = larguraMm - (linhas.Count == 0 ? recuoMm : 0);
-            double comP = atualLinha.Count == 0 ? p.Largura : usada + espaco + p.Largura;
-            if (atualLinha.Count > 0 && comP > larg)
+            double comPalavra = atualLinha.Count == 0 ? p.Largura : usada + espaco + p.Largura;
+            if (atualLinha.Count > 0 && comPalavra > larg)
             { linhas.Add(atualLinha); atualLinha = new List<Palavra>(); usada = p.Largura; atualLinha.Add(p); }
-            else { atualLinha.Add(p); usada = comP; }
+            else { atualLinha.Add(p); usada = comPalavra; }
         }
         if (atualLinha.Count > 0) linhas.Add(atualLinha);
 
@@ -77,27 +76,27 @@ public static class Paragrafo
             bool ultima = li == linhas.Count - 1;
             double esp = justificar && !ultima && linha.Count > 1 ? (larg - somaPalavras) / (linha.Count - 1) : espaco;
 
-            var info = new LinhaDiagramada();
+            var diagramada = new LinhaDiagramada();
             double x = recuo;
             bool unida = false;
             double fimAnterior = 0;
             for (int pi = 0; pi < linha.Count; pi++)
             {
                 var p = linha[pi];
-                if (pi > 0 && unida && p.Segs[0].Sublinhado)
-                    info.Sublinhas.Add((fimAnterior, x));
-                foreach (var s in p.Segs)
+                if (pi > 0 && unida && p.Trechos[0].Sublinhado)
+                    diagramada.Sublinhas.Add((fimAnterior, x));
+                foreach (var s in p.Trechos)
                 {
                     double w = Helvetica.LarguraMm(s.Texto, s.Negrito, tamanho);
-                    info.Pecas.Add(new Peca { Texto = s.Texto, Negrito = s.Negrito, Sublinhado = s.Sublinhado, X = x, Largura = w });
-                    if (s.Sublinhado) info.Sublinhas.Add((x, x + w));
+                    diagramada.Pecas.Add(new Peca { Texto = s.Texto, Negrito = s.Negrito, Sublinhado = s.Sublinhado, X = x, Largura = w });
+                    if (s.Sublinhado) diagramada.Sublinhas.Add((x, x + w));
                     x += w;
                 }
-                unida = p.Segs[^1].Sublinhado;
+                unida = p.Trechos[^1].Sublinhado;
                 fimAnterior = x;
                 x += esp;
             }
-            resultado.Add(info);
+            resultado.Add(diagramada);
         }
         return resultado;
     }
