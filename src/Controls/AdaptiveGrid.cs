@@ -6,7 +6,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 namespace ObreTro.Controls
 {
-    // ======================================================== GRADE ADAPTIVA
+    // ======================================================== GRADE ADAPTATIVA
     public class AdaptiveGrid : Panel
     {
         public static readonly StyledProperty<double> MinColumnWidthProperty = AvaloniaProperty.Register<AdaptiveGrid, double>(nameof(MinColumnWidth), 260);

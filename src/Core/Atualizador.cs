@@ -15,8 +15,8 @@ namespace ObreTro.Core;
 /// </summary>
 public static class Atualizador
 {
-    /// <summary>Portal de publicações (índice de versões + instaladores).</summary>
     // DOCMARK_PORTAL_URL aponta o portal para outro endereço (ex.: o portal local de stubs/).
+    /// <summary>Portal de publicações (índice de versões + instaladores).</summary>
     public static readonly string PortalUrl = Environment.GetEnvironmentVariable("DOCMARK_PORTAL_URL") ?? "https://portal.example/download/docmark";
 
     public static string Subpasta => SistemaAtual.Mac ? "/mac" : "/linux";
@@ -124,7 +124,6 @@ public static class Atualizador
         }
         throw new InvalidOperationException($"O instalador {arquivo} não consta no SHA256SUMS do portal.");
     }
-
 
     /// <summary>Versão desta execução (Assembly do app).</summary>
     public static Version Atual

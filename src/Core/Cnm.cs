@@ -5,7 +5,7 @@ namespace ObreTro.Core
 {
     /// <summary>
     /// Número Nacional de Matrícula (Provimento 149/CNJ). Determinístico: mesma matrícula → mesmo código.
-    /// CNS(6) + "2" + matrícula(7) + "00" + dígitos verificadores(2), no formato NNNNNN.2.NNNNNNN-DD.
+    /// CNS(6) + "2" + matrícula(7) + dígitos verificadores(2) (módulo 97 desse número seguido de "00"), no formato NNNNNN.2.NNNNNNN-DD.
     /// </summary>
     public static class Cnm
     {

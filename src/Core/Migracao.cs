@@ -9,8 +9,7 @@ namespace ObreTro.Core;
 public static class MigracaoDocMark2
 {
     public static bool PareceDocMark(string pasta) =>
-        Directory.Exists(Path.Combine(pasta, "carimbo-digital")) || Directory.Exists(
-            Path.Combine(pasta, "pdf-para-tiff"));
+        Directory.Exists(Path.Combine(pasta, "carimbo-digital")) || Directory.Exists(Path.Combine(pasta, "pdf-para-tiff"));
 
     /// <summary>Copia históricos, arquivos, timbrado, chancela e lê cns.json e o selador.</summary>
     public static List<string> Importar(string pasta, IProgress<string> prog)
@@ -27,8 +26,7 @@ public static class MigracaoDocMark2
             {
                 try
                 {
-                    Shell.CopiarPreservandoData(f, Path.Combine(destino,
-                        Path.GetFileName(f))); n++;
+                    Shell.CopiarPreservandoData(f, Path.Combine(destino, Path.GetFileName(f))); n++;
                 }
                 catch { }
             }
@@ -85,12 +83,9 @@ public static class MigracaoDocMark2
         P($"{Copiar(Path.Combine(pasta, "indicador-real", "indicador"), AppPaths.IndicadorReal, "*.json")} registros do indicador real importados.");
 
         // lotes em ZIP
-        var lotes = Copiar(Path.Combine(pasta, "carimbo-digital", "arquivos"), Lote.Pasta(ModoLote.Carimbo),
-                "arquivos_*.zip")
-                  + Copiar(Path.Combine(pasta, "chancela", "arquivos"), Lote.Pasta(ModoLote.Chancela),
-                    "arquivos_*.zip")
-                  + Copiar(Path.Combine(pasta, "pdf-para-tiff", "arquivos"), Lote.Pasta(ModoLote.Conversao),
-                    "arquivos_*.zip");
+        var lotes = Copiar(Path.Combine(pasta, "carimbo-digital", "arquivos"), Lote.Pasta(ModoLote.Carimbo), "arquivos_*.zip")
+                  + Copiar(Path.Combine(pasta, "chancela", "arquivos"), Lote.Pasta(ModoLote.Chancela), "arquivos_*.zip")
+                  + Copiar(Path.Combine(pasta, "pdf-para-tiff", "arquivos"), Lote.Pasta(ModoLote.Conversao), "arquivos_*.zip");
         P(lotes + " lotes (ZIP) importados.");
 
         Cfg.Salvar();

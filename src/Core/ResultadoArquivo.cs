@@ -1,7 +1,3 @@
-using System.IO.Compression;
-using Avalonia.Controls;
-#pragma warning disable CA1416
-
 namespace ObreTro.Core;
 
 public sealed class ResultadoArquivo

@@ -1,6 +1,4 @@
 using System.Globalization;
-using System.IO.Compression;
-using Avalonia.Controls;
 
 namespace ObreTro.Core;
 
