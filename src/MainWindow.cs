@@ -68,10 +68,10 @@ public sealed class MainWindow : Window
     {
         if (_exigindoAtivacao) return;
         _exigindoAtivacao = true;
-        var app = Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime;
+        var desktop = Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime;
         try
         {
-            if (app != null) app.ShutdownMode = ShutdownMode.OnExplicitShutdown;
+            if (desktop != null) desktop.ShutdownMode = ShutdownMode.OnExplicitShutdown;
             Hide();
             var janela = new Controls.JanelaAtivacao(motivo);
             bool ok = await janela.Exibir();
@@ -79,12 +79,12 @@ public sealed class MainWindow : Window
             {
                 Show();
                 Activate();
-                if (app != null) app.ShutdownMode = ShutdownMode.OnMainWindowClose;
+                if (desktop != null) desktop.ShutdownMode = ShutdownMode.OnMainWindowClose;
                 Aviso("Licença ativada para " + (janela.Ativada?.Cliente?.Nome ?? "este computador") + ".", "Ok");
             }
             else
             {
-                app?.Shutdown(0);
+                desktop?.Shutdown(0);
             }
         }
         finally
@@ -162,7 +162,7 @@ public sealed class MainWindow : Window
 
         _raiz.Children.Add(new Border { Background = Ui.B("Ink"), Child = barra });
 
-        // ---- area principal
+        // ---- área principal
         _btnDepois = Ui.Botao("Depois", null, "BtnSecundario", () =>
         {
             if (_versaoNova != null)
@@ -385,12 +385,11 @@ public sealed class MainWindow : Window
 
         var borda = new Border
         {
-            Background = Ui.B("Superficie"), BorderBrush = Ui.B("Linha"), BorderThickness = new Thickness(4, 1, 1, 1),
+            Background = Ui.B("Superficie"), BorderBrush = Ui.B(tipo), BorderThickness = new Thickness(4, 1, 1, 1),
             Padding = new Thickness(16, 12), Margin = new Thickness(0, 10, 0, 0), CornerRadius = new CornerRadius(10),
             Child = conteudo, BoxShadow = Ui.Sombra, Opacity = 0,
             Transitions = new Transitions { new DoubleTransition { Property = OpacityProperty, Duration = TimeSpan.FromMilliseconds(220) } }
         };
-        borda.BorderBrush = Ui.B(tipo);
         _avisos.Children.Add(borda);
         Dispatcher.UIThread.Post(() => borda.Opacity = 1, DispatcherPriority.Background);
 

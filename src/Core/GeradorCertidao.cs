@@ -63,8 +63,8 @@ public static class GeradorCertidao
             {
                 try
                 {
-                    Codec.Rgb(File.ReadAllBytes(caminhoT), out var rgb, out var corT, out var tw, out var th);
-                    timbrado = pdf.ImagemRgb(rgb, corT, tw, th);
+                    Codec.Rgb(File.ReadAllBytes(caminhoT), out var rgb, out var alfaT, out var tw, out var th);
+                    timbrado = pdf.ImagemRgb(rgb, alfaT, tw, th);
                 }
                 catch (Exception ex) { App.Registrar(ex); }
             }
@@ -98,7 +98,6 @@ public static class GeradorCertidao
         };
 
         const double corpo = 12;
-        const double dentroCaixa = 10;
         double entrelinha = corpo * 1.25 * 25.4 / 72;
         foreach (var ln in Paragrafo.Diagramar(trechos, LarguraTexto, corpo, 14, true))
         {
@@ -108,7 +107,7 @@ public static class GeradorCertidao
         }
         y += 6;
 
-        const double tam = dentroCaixa;
+        const double tam = 10;
         const double lhSelo = tam * 1.22 * 25.4 / 72;
         const double qr = 24;
         double xq = MargemX + qr + 2, larguraSelo = LarguraTexto - qr - 2;
@@ -117,15 +116,15 @@ public static class GeradorCertidao
         {
             var linhas = Paragrafo.Diagramar(new List<Trecho>{ new Trecho(selo.TextoSelo, false, false) }, larguraSelo, tam, 0, true);
             double lhBloco = (2 + linhas.Count) * lhSelo;
-            double altos = Math.Max(20, lhBloco);
-            if (y > 245 || y + altos > LimiteTexto) Nova();
+            double alturaBloco = Math.Max(20, lhBloco);
+            if (y > 245 || y + alturaBloco > LimiteTexto) Nova();
             int qrIdx = QrImagem(pdf, selo.QrCode);
-            if (qrIdx > 0) pg.Imagem(qrIdx, 27, y + Math.Max(0, altos - 20), 20, 20);
+            if (qrIdx > 0) pg.Imagem(qrIdx, 27, y + Math.Max(0, alturaBloco - 20), 20, 20);
             double ty = y;
             pg.Texto(xq, ty + lhSelo * 0.8, orgao, true, tam); ty += lhSelo;
             pg.Texto(xq, ty + lhSelo * 0.8, "Selo: " + selo.NumeroSelo, true, tam); ty += lhSelo;
             foreach (var ln in linhas) { Paragrafo.DesenharLinha(pg, ln, xq, ty + lhSelo * 0.8, tam); ty += lhSelo; }
-            y += altos + 4;
+            y += alturaBloco + 4;
         }
 
         int totalPag = folhasMatricula + paginas.Count;
@@ -142,8 +141,8 @@ public static class GeradorCertidao
         if (string.IsNullOrWhiteSpace(base64)) return -1;
         try
         {
-            Codec.Rgb(Codec.DeBase64(base64), out var rgb, out var corQr, out var w, out var h);
-            return pdf.ImagemRgb(rgb, corQr, w, h);
+            Codec.Rgb(Codec.DeBase64(base64), out var rgb, out var alfaQr, out var w, out var h);
+            return pdf.ImagemRgb(rgb, alfaQr, w, h);
         }
         catch { return -1; }
     }

@@ -65,9 +65,7 @@ public static class Selador
     /// <summary>Cria o cliente HTTP do selador, com a validação de certificado padrão da plataforma.</summary>
     static HttpClient Cliente()
     {
-        var h = new HttpClient(new HttpClientHandler());
-        h.Timeout = TimeSpan.FromSeconds(60);
-        return h;
+        return new HttpClient(new HttpClientHandler()) { Timeout = TimeSpan.FromSeconds(60) };
     }
 
     /// <summary>Lê o token com o cliente INFORMADO (em vez de criar um).</summary>
@@ -180,9 +178,9 @@ public static class Selador
     }
 
     /// <summary>Monta a mensagem de erro da API com HTTP + message + details, sem expor tokens.</summary>
-    static string MensagemErro(JsonNode r, int http)
+    static string MensagemErro(JsonNode r, int status)
     {
-        var msg = new StringBuilder("Não foi possível gerar o selo (HTTP " + http + ").");
+        var msg = new StringBuilder("Não foi possível gerar o selo (HTTP " + status + ").");
         var m = Str(r?["message"]); if (m.Length == 0) m = Str(r?["error"]);
         if (m.Length > 0) msg.Append(' ').Append(m);
         if (r?["details"] is JsonArray dets && dets.Count > 0)

@@ -314,10 +314,10 @@ public sealed class ConfigView : PaginaBase
     private async void AtualizarPrevia()
     {
         var versao = ++_versaoPrevia;
-        var linha = Cfg.CnsValido ? Cnm.Calcular(Cfg.Atual.Serventia.Cns, 1234) : "000000.2.0001234-00";
-        var texto = new Sobreposicao
+        var cnm = Cfg.CnsValido ? Cnm.Calcular(Cfg.Atual.Serventia.Cns, 1234) : "000000.2.0001234-00";
+        var carimbo = new Sobreposicao
         {
-            Texto = _cPrefixo.Text + linha,
+            Texto = _cPrefixo.Text + cnm,
             Xmm = N(_cX, 146), Ymm = N(_cY, 2.5), FontePt = N(_cFonte, 10),
             Negrito = _cNegrito.IsChecked == true,
         };
@@ -329,7 +329,7 @@ public sealed class ConfigView : PaginaBase
         {
             var png = await Task.Run(() =>
             {
-                var subs = new List<Sobreposicao> { texto };
+                var subs = new List<Sobreposicao> { carimbo };
                 SkiaSharp.SKBitmap? ass = usaAss ? Imagem.Carregar(AppPaths.Recurso(Cfg.Atual.Chancela.Assinatura.Arquivo)) : null;
                 SkiaSharp.SKBitmap? lat = usaLat ? Imagem.Carregar(AppPaths.Recurso(Cfg.Atual.Chancela.Lateral.Arquivo)) : null;
                 if (ass != null) subs.Add(new Sobreposicao { Imagem = ass, Xmm = ax, Ymm = ay, LarguraMm = al });

@@ -94,7 +94,7 @@ public sealed class IndicadorPessoalView : PaginaBase
         acoes.Children.Add(BotaoIcone("\uE70F", "Editar", async () => await Editar(m), false));
         acoes.Children.Add(BotaoIcone("\uE74D", "Excluir", async () =>
         {
-            if (!await Dialogo.Confirmar($@"Excluir matrícula {m.Matricula}", "Os proprietários cadastrados nesta matrícula serão removidos do indicador pessoal.", "Excluir", true)) return;
+            if (!await Dialogo.Confirmar($"Excluir matrícula {m.Matricula}", "Os proprietários cadastrados nesta matrícula serão removidos do indicador pessoal.", "Excluir", true)) return;
             if (Tentar(() => IndicadorPessoal.Excluir(m.Matricula), "Não foi possível concluir")) { _todos.Remove(m); Filtrar(); Aviso("Matrícula excluída."); }
         }, true));
         g.Children.Add(Em(acoes, 4));
@@ -104,7 +104,7 @@ public sealed class IndicadorPessoalView : PaginaBase
     private async Task Editar(MatriculaPessoal? m)
     {
         var janela = new JanelaMatriculaPessoal(m);
-        if (await janela.Mostrar()) { Aviso($@"Matrícula {janela.Resultado!.Matricula} salva."); AoEntrar(null); }
+        if (await janela.Mostrar()) { Aviso($"Matrícula {janela.Resultado!.Matricula} salva."); AoEntrar(null); }
     }
 
     private async Task GerarXml()
@@ -118,7 +118,7 @@ public sealed class IndicadorPessoalView : PaginaBase
             IndicadorPessoal.ArmazenarXml(xml, nome);
             var destino = await Arquivos.Salvar("Salvar uma cópia do XML (opcional)", nome, "XML", "xml");
             if (destino != null) System.IO.File.WriteAllBytes(destino, xml);
-            await Dialogo.Sucesso("XML gerado", qtd + $@" indivíduo(s) no arquivo {nome}. Use “Enviar ao ONRIPS” para copiá-lo à pasta do serviço ({Cfg.Atual.Pastas.SyncIndicador}).");
+            await Dialogo.Sucesso("XML gerado", qtd + $" indivíduo(s) no arquivo {nome}. Use “Enviar ao ONRIPS” para copiá-lo à pasta do serviço ({Cfg.Atual.Pastas.SyncIndicador}).");
         }
         catch (Exception ex) { await Dialogo.Erro("XML não gerado", ex.Message); }
     }

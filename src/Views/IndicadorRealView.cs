@@ -164,9 +164,9 @@ public sealed class IndicadorRealView : PaginaBase
             grade.Children.Add(Campo("Tipo de registro", _tipo));
             grade.Children.Add(Campo("Nº do registro", _numero));
             grade.Children.Add(Campo("Tipo de imóvel", _imovel));
-            var log = Campo("Logradouro", _logradouro);
-            AdaptiveGrid.SetSpan(log, 2);
-            grade.Children.Add(log);
+            var campoLogradouro = Campo("Logradouro", _logradouro);
+            AdaptiveGrid.SetSpan(campoLogradouro, 2);
+            grade.Children.Add(campoLogradouro);
             grade.Children.Add(Campo("Número", _numLogradouro));
             grade.Children.Add(Campo("Bairro", _bairro));
             grade.Children.Add(Campo("Cidade", _cidade));

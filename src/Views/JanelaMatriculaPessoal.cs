@@ -134,7 +134,7 @@ public sealed class JanelaMatriculaPessoal : JanelaModal
         }
 
         // documento numérico
-        foreach (var x in mat.Entries.Where(x => !string.IsNullOrWhiteSpace(x.Nome)))
+        foreach (var x in mat.Entries.Where(e => !string.IsNullOrWhiteSpace(e.Nome)))
         {
             var d = Formatos.Digitos(x.Cpf);
             if (d.Length != 11 && d.Length != 14)

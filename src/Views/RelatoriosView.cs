@@ -31,14 +31,14 @@ namespace ObreTro.Views
             grade.Children.Add(Ui.Pilha(18, Ui.Com(_rosca, r => r.HorizontalAlignment = HorizontalAlignment.Center), Ui.Com(legenda, l => l.HorizontalAlignment = HorizontalAlignment.Center), Ui.Com(_resumo, t => t.TextAlignment = Avalonia.Media.TextAlignment.Center)));
 
             _cartaoGrafico = Ui.Cartao(Ui.Pilha(0, Ui.Cabecalho("\uE9D2", "Gráfico de conversão", "Considera a sequência de 1 até a maior matrícula convertida."), grade), 22);
-            var dir = new StackPanel { Orientation = Orientation.Horizontal };
-            dir.Children.Add(Ui.BotaoIcone("\uE8C8", "Copiar lista", async () => { if (_lista.Count == 0) return; await Arquivos.CopiarTexto(string.Join(Environment.NewLine, _lista.Select(Formatos.Mat8))); Aviso("Lista copiada."); }));
-            dir.Children.Add(Ui.Com(Ui.Botao("Exportar Excel", "\uEDE1", "Btn", async () => await Exportar()), b => b.Margin = new Thickness(8, 0, 0, 0)));
-            var cab = new DockPanel();
-            var titulo = Ui.Pilha(0, Ui.Cabecalho("\uE7BA", "Matrículas faltantes", null, dir), Ui.Com(_qtd, t => t.Margin = new Thickness(0, -8, 0, 10)));
-            DockPanel.SetDock(titulo, Dock.Top); cab.Children.Add(titulo);
-            _faltantes.MinHeight = 200; cab.Children.Add(_faltantes);
-            _cartaoLista = Ui.Cartao(cab, 22);
+            var acoes = new StackPanel { Orientation = Orientation.Horizontal };
+            acoes.Children.Add(Ui.BotaoIcone("\uE8C8", "Copiar lista", async () => { if (_lista.Count == 0) return; await Arquivos.CopiarTexto(string.Join(Environment.NewLine, _lista.Select(Formatos.Mat8))); Aviso("Lista copiada."); }));
+            acoes.Children.Add(Ui.Com(Ui.Botao("Exportar Excel", "\uEDE1", "Btn", async () => await Exportar()), b => b.Margin = new Thickness(8, 0, 0, 0)));
+            var conteudoLista = new DockPanel();
+            var cabecalho = Ui.Pilha(0, Ui.Cabecalho("\uE7BA", "Matrículas faltantes", null, acoes), Ui.Com(_qtd, t => t.Margin = new Thickness(0, -8, 0, 10)));
+            DockPanel.SetDock(cabecalho, Dock.Top); conteudoLista.Children.Add(cabecalho);
+            _faltantes.MinHeight = 200; conteudoLista.Children.Add(_faltantes);
+            _cartaoLista = Ui.Cartao(conteudoLista, 22);
 
             Grid.SetColumnSpan(_stats, 2);
             _layout.Children.Add(_stats);
