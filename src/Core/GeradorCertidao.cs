@@ -144,6 +144,6 @@ public static class GeradorCertidao
             Codec.Rgb(Codec.DeBase64(base64), out var rgb, out var alfaQr, out var w, out var h);
             return pdf.ImagemRgb(rgb, alfaQr, w, h);
         }
-        catch { return -1; }
+        catch (Exception ex) { throw new InvalidOperationException("Não foi possível ler o QR code do selo: " + ex.Message, ex); }
     }
 }

@@ -50,12 +50,12 @@ public static class Historico
         return faltam;
     }
 
-    /// <summary>Espelha na pasta de destino cópia dos TIFFs do histórico (mantendo a data), apagando antes os .tiff que lá estavam.</summary>
+    /// <summary>Espelha na pasta de destino cópia dos TIFFs do histórico (mantendo a data), apagando antes os .tif/.tiff que lá estavam.</summary>
     public static int Sincronizar(string destino)
     {
         if (string.IsNullOrWhiteSpace(destino)) throw new InvalidOperationException("Informe a pasta de sincronização em Configurações › Pastas.");
         Directory.CreateDirectory(destino);
-        foreach (var antigo in Directory.EnumerateFiles(destino, "*.tiff")) { try { File.Delete(antigo); } catch { } }
+        foreach (var antigo in Directory.EnumerateFiles(destino, "*.tif*")) { try { File.Delete(antigo); } catch { } }
         int copiados = 0;
         foreach (var r in Listar())
         {

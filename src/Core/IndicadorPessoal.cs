@@ -104,7 +104,7 @@ public static class IndicadorPessoal
     {
         Directory.CreateDirectory(AppPaths.IndicadorXmlAtual);
         Directory.CreateDirectory(AppPaths.IndicadorXmlHistorico);
-        foreach (var f in Directory.EnumerateFiles(AppPaths.IndicadorXmlAtual)) { try { File.Delete(f); } catch { } }
+        foreach (var f in Directory.EnumerateFiles(AppPaths.IndicadorXmlAtual)) File.Delete(f);
         var nome = Formatos.NomeArquivoSeguro(nomeArquivo);
         File.WriteAllBytes(System.IO.Path.Combine(AppPaths.IndicadorXmlAtual, nome), xml);
         var noHistorico = System.IO.Path.Combine(AppPaths.IndicadorXmlHistorico, nome);
@@ -158,8 +158,8 @@ public static class IndicadorPessoal
     {
         var lidos = LerXml(caminho);
         int prop = 0;
-        var grupos = lidos.Where(i => Formatos.Digitos(i.Matricula).Length > 0)
-                          .GroupBy(i => Formatos.Digitos(i.Matricula).TrimStart('0'));
+        var grupos = lidos.Where(i => Formatos.Digitos(i.Matricula).TrimStart('0').Length > 0)
+                          .GroupBy(i => Formatos.Digitos(i.Matricula));
         matriculas = 0;
         foreach (var g in grupos)
         {

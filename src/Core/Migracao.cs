@@ -28,7 +28,7 @@ public static class MigracaoDocMark2
                 {
                     Shell.CopiarPreservandoData(f, Path.Combine(destino, Path.GetFileName(f))); n++;
                 }
-                catch { }
+                catch (Exception ex) { P("Não foi possível copiar " + Path.GetFileName(f) + ": " + ex.Message); }
             }
             return n;
         }

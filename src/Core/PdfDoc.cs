@@ -185,7 +185,7 @@ namespace ObreTro.Core
         /// <summary>Grava num .tmp e depois move: o arquivo nunca fica salvo pela metade.</summary>
         public void Salvar(string caminho)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(caminho));
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(caminho)));
             string tmp = caminho + ".tmp";
             File.WriteAllBytes(tmp, Salvar());
             File.Move(tmp, caminho, true);

@@ -196,6 +196,7 @@ public class TrabalhosTests
         var nuvem = Path.Combine(d.Pasta, "nextcloud");
         Directory.CreateDirectory(nuvem);
         File.WriteAllText(Path.Combine(nuvem, "00000099.tiff"), "antigo");
+        File.WriteAllText(Path.Combine(nuvem, "00000098.tif"), "antigo");
         Assert.Equal(2, Historico.Sincronizar(nuvem));
         Assert.Equal(new[] { "00000010.tiff", "00000020.tiff" }, Directory.GetFiles(nuvem).Select(Path.GetFileName).Order());
         var origem = Path.Combine(AppPaths.Historico, "00000010.tiff");
@@ -246,6 +247,14 @@ public class TrabalhosTests
         Assert.Contains($"\n{total:00},\n", texto);               // "folhas numeradas de nº 01 a NN,"
         Assert.Contains("Selo: " + selo.NumeroSelo, texto);
         Assert.Equal((total, "gerada"), (pendente.Info.QtdFolhasTotal, SessaoCertidao.Listar("00000042").Single().Info.Status));
+
+        pendente.Selos.Add(new SeloInfo { NumeroSelo = "MA0000000002", QrCode = Convert.ToBase64String(Encoding.ASCII.GetBytes("nada")) });
+        Assert.Contains("QR code do selo", Assert.Throws<InvalidOperationException>(() => GeradorCertidao.Gerar(pendente, escolhidas, false, Maria)).Message);
+        var pasta = Environment.CurrentDirectory;
+        Environment.CurrentDirectory = d.Pasta;
+        try { new PdfDoc().Salvar("sem-pasta.pdf"); }
+        finally { Environment.CurrentDirectory = pasta; }
+        Assert.True(File.Exists(Path.Combine(d.Pasta, "sem-pasta.pdf")));
     }
 
     [AvaloniaFact]
@@ -285,6 +294,11 @@ public class TrabalhosTests
         var faltantes = ((IEnumerable<string>)lista.ItemsSource).ToList();
         Assert.Equal(new[] { "00000003", "00000004" }, faltantes);
         Assert.Equal(("3", "2", "60%"), (Tela.Estatistica(pagina, "Matrículas convertidas"), Tela.Estatistica(pagina, "Matrículas faltantes"), Tela.Estatistica(pagina, "Taxa de conversão")));
+
+        // narrowed and widened again, the two cards fill the height below the statistics
+        var grade = (Grid)pagina.Content!;
+        foreach (var largura in new[] { 900.0, 1500 }) { w.Width = largura; Tela.Bombear(150); }
+        Assert.All(grade.Children.Skip(1), c => Assert.Equal(grade.Bounds.Height, c.Bounds.Bottom, 1.0));
 
         var xlsx = Path.Combine(d.Pasta, "faltantes.xlsx");
         Xlsx.Salvar(xlsx, "Faltantes", new[] { "Matrícula Nº" }, faltantes.Select(f => (IList<string>)new[] { f }));
@@ -346,6 +360,12 @@ public class TrabalhosTests
         Assert.Equal(1, matriculas);
         Assert.Equal(0, IndicadorPessoal.ImportarXml(arquivo, out _));
         Assert.Equal(new[] { 2, 1, 1 }, new[] { "1234", "77", "555" }.Select(m => IndicadorPessoal.Listar().Single(x => x.Matricula == m).Entries.Count));
+
+        IndicadorPessoal.Salvar(new MatriculaPessoal { Matricula = "0088", Entries = { new() { Nome = "Beto Dias", Cpf = "98765432100", TipoAto = "DOACAO" } } });
+        var zeros = Path.Combine(d.Pasta, "zeros.xml");
+        File.WriteAllText(zeros, "<BANCOLIGHT><INDIVIDUO><NOME>Carla Reis</NOME><CNPJCPF>12345678909</CNPJCPF><NMATRICULA>0088</NMATRICULA><TIPODEATO>DOACAO</TIPODEATO></INDIVIDUO></BANCOLIGHT>");
+        Assert.Equal(1, IndicadorPessoal.ImportarXml(zeros, out _));
+        Assert.Equal(2, IndicadorPessoal.Listar().Single(x => x.Matricula.TrimStart('0') == "88").Entries.Count);
     }
 
     [Fact]
@@ -531,6 +551,8 @@ public class TrabalhosTests
         string Em(params string[] p) { var c = Path.Combine(new[] { dm2 }.Concat(p).ToArray()); Directory.CreateDirectory(Path.GetDirectoryName(c)!); return c; }
         File.WriteAllText(Em("carimbo-digital", "cns.json"), "{\"cns\":\"123456\"}");
         TiffG4.Salvar(new[] { Branca() }, Em("pdf-para-tiff", "historico", "00000007.tiff"));
+        TiffG4.Salvar(new[] { Branca() }, Em("pdf-para-tiff", "historico", "00000008.tiff"));
+        Directory.CreateDirectory(Path.Combine(AppPaths.Historico, "00000008.tiff"));   // the copy of 8 fails
         File.WriteAllText(Em("indicador-pessoal", "matriculas", "7.json"), "{\"matricula\":\"7\",\"entries\":[{\"nome\":\"Ana\",\"cpf\":\"12345678909\",\"tipo_ato\":\"DOACAO\"}]}");
         File.WriteAllText(Em("indicador-pessoal", "logs", "2026-07-22.txt"), "2026-07-22 10:00:00 ERRO CPF inválido: 123.456.789-09");
         File.WriteAllText(Em("indicador-real", "indicador", "1_7.json"), "{\"REGISTRO_TIPO\":\"1\",\"NUMERO_REGISTRO\":\"7\"}");
@@ -542,6 +564,8 @@ public class TrabalhosTests
         var importacao = Task.Run(() => MigracaoDocMark2.Importar(dm2, null));   // off the UI thread, as the Sobre tab runs it
         Tela.Esperar(() => importacao.IsCompleted, "import");
         var log = importacao.Result;
+        Assert.StartsWith("Não foi possível copiar 00000008.tiff: ", log[3]);
+        log.RemoveAt(3);
         Tela.Esperar(() => Tela.Textos(w).Contains("CNS 123456"), "side card");
         Assert.Equal(new[]
         {
