@@ -91,7 +91,7 @@ public sealed class InicioView : PaginaBase
             Valor(eHoje, est.hoje.ToString());
             Valor(eMaior, est.maior == 0 ? "—" : Formatos.Milhar(est.maior));
         }
-        catch { }
+        catch (Exception ex) { App.Registrar(ex); Aviso("Não foi possível calcular as estatísticas: " + ex.Message, "Perigo"); }
     }
 
     private static void Valor(Border cartao, string v)

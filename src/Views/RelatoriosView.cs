@@ -61,6 +61,7 @@ namespace ObreTro.Views
             }
             else
             {
+                if (_layout.RowDefinitions.Count > 2) _layout.RowDefinitions.RemoveAt(2);
                 _layout.RowDefinitions[1].Height = new GridLength(1, GridUnitType.Star);
                 Grid.SetColumn(_cartaoLista, 1); Grid.SetRow(_cartaoLista, 1); _cartaoLista.Margin = new Thickness(10, 0, 0, 0);
                 _cartaoGrafico.Margin = new Thickness(0, 0, 10, 0);
