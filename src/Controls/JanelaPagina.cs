@@ -125,6 +125,7 @@ public sealed class JanelaPagina : Window
         };
 
         Opened += (_, _) => Ir(_indice);
+        Closed += (_, _) => { _img.Source = null; foreach (var b in _cache.Values) b.Dispose(); _cache.Clear(); };
     }
 
     private double _escala = 1;
