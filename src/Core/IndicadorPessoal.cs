@@ -159,16 +159,18 @@ public static class IndicadorPessoal
         var lidos = LerXml(caminho);
         int prop = 0;
         var grupos = lidos.Where(i => Formatos.Digitos(i.Matricula).TrimStart('0').Length > 0)
-                          .GroupBy(i => Formatos.Digitos(i.Matricula));
+                          .GroupBy(i => Formatos.Digitos(i.Matricula).TrimStart('0'));
+        var salvos = Directory.Exists(AppPaths.IndicadorPessoal) ? Directory.GetFiles(AppPaths.IndicadorPessoal, "*.json") : Array.Empty<string>();
         matriculas = 0;
         foreach (var g in grupos)
         {
             if (g.Key.Length == 0) continue;
             MatriculaPessoal m;
-            var f = Arquivo(g.Key);
+            // o registro salvo é achado com ou sem zeros à esquerda e mantém o número com que foi salvo
+            var f = salvos.FirstOrDefault(s => System.IO.Path.GetFileNameWithoutExtension(s).TrimStart('0') == g.Key) ?? Arquivo(g.First().Matricula);
             if (File.Exists(f)) m = JsonSerializer.Deserialize<MatriculaPessoal>(File.ReadAllText(f), Json.Opt) ?? new MatriculaPessoal();
             else m = new MatriculaPessoal();
-            m.Matricula = g.Key;
+            m.Matricula = System.IO.Path.GetFileNameWithoutExtension(f);
             m.Entries ??= new List<Proprietario>();
             bool mudou = false;
             foreach (var i in g)

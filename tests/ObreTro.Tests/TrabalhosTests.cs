@@ -363,9 +363,11 @@ public class TrabalhosTests
 
         IndicadorPessoal.Salvar(new MatriculaPessoal { Matricula = "0088", Entries = { new() { Nome = "Beto Dias", Cpf = "98765432100", TipoAto = "DOACAO" } } });
         var zeros = Path.Combine(d.Pasta, "zeros.xml");
-        File.WriteAllText(zeros, "<BANCOLIGHT><INDIVIDUO><NOME>Carla Reis</NOME><CNPJCPF>12345678909</CNPJCPF><NMATRICULA>0088</NMATRICULA><TIPODEATO>DOACAO</TIPODEATO></INDIVIDUO></BANCOLIGHT>");
-        Assert.Equal(1, IndicadorPessoal.ImportarXml(zeros, out _));
-        Assert.Equal(2, IndicadorPessoal.Listar().Single(x => x.Matricula.TrimStart('0') == "88").Entries.Count);
+        File.WriteAllText(zeros, "<BANCOLIGHT><INDIVIDUO><NOME>Carla Reis</NOME><CNPJCPF>12345678909</CNPJCPF><NMATRICULA>0088</NMATRICULA><TIPODEATO>DOACAO</TIPODEATO></INDIVIDUO>"
+            + "<INDIVIDUO><NOME>Carlos Neto</NOME><CNPJCPF>39053344705</CNPJCPF><NMATRICULA>00001234</NMATRICULA><TIPODEATO>DOACAO</TIPODEATO></INDIVIDUO></BANCOLIGHT>");
+        Assert.Equal(2, IndicadorPessoal.ImportarXml(zeros, out _));
+        Assert.Equal(new[] { "0088", "1234", "555", "77" }, IndicadorPessoal.Listar().Select(m => m.Matricula).Order());
+        Assert.Equal(new[] { 2, 3 }, new[] { "0088", "1234" }.Select(m => IndicadorPessoal.Listar().Single(x => x.Matricula == m).Entries.Count));
     }
 
     [Fact]
