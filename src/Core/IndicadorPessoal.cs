@@ -158,7 +158,7 @@ public static class IndicadorPessoal
     {
         var lidos = LerXml(caminho);
         int prop = 0;
-        var grupos = lidos.Where(i => Formatos.Digitos(i.Matricula).TrimStart('0').Length > 0)
+        var grupos = lidos.Where(i => Formatos.Digitos(i.Matricula).Length > 0)
                           .GroupBy(i => Formatos.Digitos(i.Matricula).TrimStart('0'));
         var salvos = Directory.Exists(AppPaths.IndicadorPessoal) ? Directory.GetFiles(AppPaths.IndicadorPessoal, "*.json") : Array.Empty<string>();
         matriculas = 0;
